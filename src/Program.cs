@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Web.Script.Serialization;
+using Microsoft.VisualBasic;
 
 // The QuickBooks bridge. A small program that opens a connection to
 // QuickBooks on this computer, passes on the requests it is sent, and
@@ -153,8 +154,7 @@ static class Program
     // company file.
     static void Open(string companyFile)
     {
-        Type kind = Type.GetTypeFromProgID("QBXMLRP2.RequestProcessor", true);
-        processor = Activator.CreateInstance(kind);
+        processor = Interaction.CreateObject("QBXMLRP2.RequestProcessor");
         try
         {
             processor.OpenConnection2("", AppName, LocalQbd);
