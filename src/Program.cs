@@ -106,7 +106,7 @@ static class Program
             ? error.InnerException : error;
         var com = found as COMException;
         return com != null
-            ? Failed((int?)com.ErrorCode, com.Message)
+            ? Failed(com.ErrorCode, com.Message)
             : Failed(null, found.Message);
     }
 
